@@ -14,8 +14,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public readonly string GUID, Name, Version;
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public readonly string GUID, Name;
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
