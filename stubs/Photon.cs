@@ -1,6 +1,5 @@
 // Stand-in for Photon's client library (Photon.Realtime, Photon.Pun) and its server: entering a
 // room puts the client straight into a room made from the params, as its master client.
-using Photon.Pun;
 using Photon.Realtime;
 
 namespace Photon.Realtime
