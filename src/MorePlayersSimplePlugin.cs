@@ -66,8 +66,8 @@ namespace MorePlayersSimple
         public static bool Prefix(EnterRoomParams enterRoomParams)
         {
             if (enterRoomParams.RoomOptions == null) enterRoomParams.RoomOptions = new RoomOptions();
-            // Rooms whose name ends in "_voice_" get a fixed limit of 20 and do not touch Desired,
-            // so joining the voice channel does not replace the limit for the game room.
+            // Rooms whose name ends in "_voice_" get a fixed limit of 20 and do not touch Desired or
+            // the remembered name, so joining the voice channel does not replace the game room's.
             bool isVoiceRoom = enterRoomParams.RoomName != null && enterRoomParams.RoomName.EndsWith("_voice_");
             bool isPublic = enterRoomParams.RoomOptions.IsVisible;
             byte n;
@@ -78,7 +78,7 @@ namespace MorePlayersSimple
             enterRoomParams.RoomOptions.MaxPlayers = n;
             if (!isVoiceRoom)
                 MaxPlayersApplier.Desired = n;
-            if (!string.IsNullOrEmpty(enterRoomParams.RoomName))
+            if (!isVoiceRoom && !string.IsNullOrEmpty(enterRoomParams.RoomName))
                 MorePlayersSimplePlugin.SelfCreatedRoomName = enterRoomParams.RoomName;
             MorePlayersSimplePlugin.Log.LogInfo($"[JoinOrCreate] [{(isPublic ? "PUBLIC" : "PRIVATE")}]{(isVoiceRoom ? " [VOICE]" : "")}: MaxPlayers = {n}");
             return true;
