@@ -22,7 +22,7 @@ namespace MorePlayersSimple
 
         private void Awake()
         {
-            Log = base.Logger;
+            Log = Logger;
             MaxPlayersPublic = Config.Bind("常规", "公开房人数上限", 20,
                 new ConfigDescription("公开房间最大玩家数（1-20）。修改后需重新开房才生效。",
                     new AcceptableValueRange<int>(1, 20)));
