@@ -8,7 +8,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using Xunit;
 
-// The jobs in shared/jobs.md, through the plugin's patches on the stand-ins in stubs/. Patches and
+// What the plugin does, through its patches on the stand-ins in stubs/. Patches and
 // Photon's state are process-wide, so all tests share this one class and each sets what it needs.
 public class PluginTests
 {
